@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using System.Linq;
+using System.Windows.Forms;
+using System.Globalization;
+
+namespace RenList_Reloaded
+{
+    public class RPCTeamClass 
+    {
+        public string Name;
+        public string Image;
+        public TeamID TeamID;
+    }
+
+    public class BuddyCheck
+    {
+# pragma warning disable CS0414
+        static bool Found = false;
+        public static bool ingame = false;
+# pragma warning restore CS0414
+        public static bool FoundSelf = false;
+        static List<Dictionary<string, string>> data = new List<Dictionary<string, string>>();
+        static List<string> Founded = new List<string>();
+        static List<string> Current = new List<string>();
+        /// <summary>
+        /// Rebuilds the cached server list from scratch; every other method here reads only this
+        /// cache, so results are only as fresh as the last call.
+        /// </summary>
+        public static void RefreshList()
+        {
+            data.Clear();
+            foreach (IPEndPoint ip in GameSpy.GetAllRenServersIPByGSA())
+            {
+                Dictionary<string, string> test = GameSpy.GetGSData(ip);
+                // Extra keys are added so a notification click can reopen the server later; Add
+                // throws if the server already reports a "hostip" or "gsaport" key.
+                test.Add("hostip", ip.Address.ToString());
+                test.Add("gsaport", ip.Port.ToString());
+                data.Add(test);
+            }
+        }
+        public static Dictionary<string, string> FindPlayerInServers(string name)
+        {
+            // Returns the first cached server with any "player_" key whose value equals the name
+            // exactly (case-sensitive), or null if none matches.
+            foreach(Dictionary<string, string> Dict in data)
+            {
+                
+                foreach(var Keys in Dict)
+                {
+                    if(Keys.Key.Contains("player_") && Keys.Value == name)
+                    {
+                        return Dict;
+                    }
+                }
+            }
+            return null;
+        }
+        public static RPCTeamClass GetPlayerTeamByName(Dictionary<string, string> Server, string Name)
+        {
+            int PlayerCount = 0;
+            int TeamId = -4;
+            string imagetext = "Unknown";
+            string imagename = "";
+            foreach(var Key in Server)
+            {
+                if(Key.Key.Contains("player_") && Key.Value == Name)
+                {
+                    // The index is the text after the 7-character "player_" prefix, e.g.
+                    // "player_12" gives 12. If the name appears more than once, the last match
+                    // wins.
+                    PlayerCount = int.Parse(Key.Key.Substring(7, Key.Key.Length - 7));
+                }
+            }
+            // An index of 0 means "not found", so a player stored under "player_0" is treated as
+            // absent and null is returned.
+            if(PlayerCount == 0)
+            {
+                return null;
+            }
+            if(Server.ContainsKey("team_" + PlayerCount))
+            {
+                string Team = Server["team_" + PlayerCount];
+                // Servers report the team either as a number or as a name; both paths map to the
+                // same image and text set.
+                if(int.TryParse(Team, out TeamId))
+                {
+                    switch(TeamId)
+                    {
+                        case 0:
+                            imagetext = "Nod";
+                            imagename = "team0";
+                            break;
+                        case 1:
+                            imagetext = "GDI";
+                            imagename = "team1";
+                            break;
+                        case -2:
+                            imagetext = "Neutral Friendly";
+                            imagename = "team2";
+                            break;
+                        case -4:
+                            imagetext = "Spectator";
+                            imagename = "team2";
+                            break;
+                        case 2:
+                            imagetext = "Neutral Benign";
+                            imagename = "team2";
+                            break;
+                        case -1:
+                            imagetext = "Neutral Enemy";
+                            imagename = "team-1";
+                            break;
+                        default:
+                            // Unrecognised numbers fall back to team 2 with the "Unknown" label.
+                            TeamId = 2;
+                            imagename = "team2";
+                            imagetext = "Unknown";
+                            break;
+                    }
+                } else
+                {
+                    imagetext = Team;
+                    switch(Team.ToUpper())
+                    {
+                        case "NOD":
+                            TeamId = 0;
+                            imagename = "team0";
+                            break;
+                        case "GDI":
+                            TeamId = 1;
+                            imagename = "team1";
+                            break;
+                        case "NEUTRAL":
+                            TeamId = 2;
+                            imagename = "team2";
+                            break;
+                        case "RENEGADE":
+                            TeamId = -1;
+                            imagename = "team-1";
+                            break;
+                        case "MUTANT":
+                            TeamId = -1;
+                            imagename = "team-1";
+                            break;
+                        default:
+                            TeamId = 2;
+                            imagename = "team2";
+                            imagetext = "Unknown";
+                            break;
+                    }
+                }
+            }
+            // With no "team_N" key, the result keeps the defaults: team -4, "Unknown" text and an
+            // empty image name.
+            return new RPCTeamClass() { Image = imagename, TeamID = (TeamID)TeamId , Name = imagetext};
+        }
+        public static void DiscordRPC(Dictionary<string, string> players)
+        {
+            if(!Configuration.Exists("nick"))
+            {
+                return;
+            }
+            if(Configuration.ReadValue("DiscordRPC") != "1")
+            {
+                return;
+            }
+            // The player's absence from the given list clears the ingame flag and restarts the
+            // presence controller instead of updating it.
+            if (!players.Values.Contains(Configuration.ReadValue("nick")))
+            {
+                ingame = false;
+                RPCController.Restart();
+                return;
+            }
+            Dictionary<string, string> Server = FindPlayerInServers(Configuration.ReadValue("nick"));
+            if (Server == null)
+                return;
+            ingame = true;
+            RPCValues.Server = Server["hostname"];
+            RPCValues.Map = Server["mapname"];
+            RPCTeamClass Team = GetPlayerTeamByName(Server, Configuration.ReadValue("nick"));
+            if (Team != null)
+            {
+                RPCValues.Team = Team.TeamID;
+                RPCValues.TeamIcon = Team.Image;
+                RPCValues.TeamText = Team.Name;
+            }
+            // "timelimit" is read without a ContainsKey check, so a server that sends "timeleft"
+            // without "timelimit" throws here.
+            if (Server.ContainsKey("timeleft") && Server["timeleft"] != "00.00.00" && Server["timelimit"] != "00.00.00")
+            {
+                
+                // ParseExact accepts only "HH.mm.ss", so hours are limited to 0-23. Only the time
+                // part is used, e.g. "00.12.30" ends 12 min 30 s from now.
+                var timespan = DateTime.ParseExact(Server["timeleft"], "HH.mm.ss", CultureInfo.InvariantCulture);
+                // The start is placed the same span before now as the end is after it, so
+                // "timeleft" 00.12.30 gives a start 12 min 30 s ago.
+                var timespan2 = DateTime.UtcNow.Subtract(new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second));
+                RPCValues.EndTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Add(new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second)));
+                RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(timespan2);
+            } else
+            {
+                if(Server.ContainsKey("timeelapsed"))
+                {
+                    var timeelasped = DateTime.ParseExact(Server["timeelapsed"], "HH.mm.ss", CultureInfo.InvariantCulture);
+                    RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Subtract(new TimeSpan(timeelasped.Hour, timeelasped.Minute, timeelasped.Second)));
+                } else
+                {
+                    // DateTime.Now.Millisecond is 0-999, so integer division by 1000 always gives
+                    // 0 here.
+                    RPCValues.StartTimestamp = (DateTime.Now.Millisecond) / 1000;
+                }
+               
+            }
+            RPCValues.MaxPlayers = int.Parse(Server["maxplayers"]);
+            RPCValues.Players = int.Parse(Server["numplayers"]);
+            RPCController.UpdatePresence();
+        }
+        public static bool CheckForBuddy(string nick)
+        {
+            
+            Found = false;
+            FoundSelf = false;
+            // Player names are copied under sequential "player_0", "player_1"... keys, so gaps or
+            // odd numbering in the server's keys do not matter.
+            Dictionary<string, string> Players = new Dictionary<string, string>();
+            foreach (var Dict in data)
+            {
+                try
+                {
+                    int idx = 0;
+                    Players = new Dictionary<string, string>();
+                    foreach(var Player in Dict)
+                    {
+                        if(Player.Key.ToLower().Contains("player_"))
+                        {
+                            Players.Add("player_" + idx, Player.Value);
+                            idx++;
+                        }
+                    }
+                    
+                    if (Players.Values.Contains(Configuration.ReadValue("nick")))
+                    {
+                        // Presence is only updated for the first server found with the player's
+                        // own nick in each pass.
+                        if(!FoundSelf)
+                        {
+                            DiscordRPC(Players);
+                            FoundSelf = true;
+                        }
+                    } 
+                    if (Players.Values.Contains(nick))
+                    {
+                        Found = true;
+                        // Founded keeps nicks already notified, so one stays-online session raises
+                        // only one balloon until the nick disappears from every server.
+                        if (!Founded.Contains(nick))
+                        {
+                            Founded.Add(nick);
+                            string hostname = Dict["hostname"];
+                            // Leading whitespace is stripped for display; an empty or
+                            // all-whitespace hostname throws, and the catch below skips that
+                            // server.
+                            while (Char.IsWhiteSpace(hostname[0]))
+                                hostname = hostname.Substring(1, hostname.Length - 1);
+                            if (Configuration.ReadValue("nick") == nick)
+                            {
+                                Program.ni.Visible = true;
+                                Program.ni.ShowBalloonTip(10000, "MasterList", Translation.GetString(StringType.BuddyNotification_SelfOnline).Replace("%0", hostname), ToolTipIcon.Info);
+                                Program.ni.Visible = false;
+                            }
+                            else
+                            {
+                                Program.ni.Visible = true;
+                                Program.ni.ShowBalloonTip(10000, "MasterList", Translation.GetString(StringType.BuddyNotification_Online).Replace("%1", hostname).Replace("%0", nick), ToolTipIcon.Info);
+                                Program.ni.Visible = false;
+                            }
+                            // A handler is added for every new notification and none are removed,
+                            // so each click runs every handler added so far.
+                            Program.ni.BalloonTipClicked += delegate (object sender, EventArgs e)
+                            {
+                                Program.ni.Visible = false;
+                                IPAddress ip;
+                                IPAddress.TryParse(Dict["hostip"], out ip);
+                                ServerData Serverdata = new ServerData(new IPEndPoint(ip, Convert.ToInt32(Dict["gsaport"])));
+                                Serverdata.ShowDialog();
+                            };
+                        }
+                    }
+                }
+                catch (Exception) { }
+            }
+            // If the player's nick was not found on any server this pass, presence is reset.
+            if(!FoundSelf)
+            {
+                RPCController.Restart();
+            }
+            // A nick is forgotten once it is seen nowhere, so it triggers a notification again
+            // when it next appears.
+            if (Founded.Contains(nick) && !Found)
+            {
+                Founded.Remove(nick);
+            }
+            return Found;
+        }
+    }
+}
