@@ -54,11 +54,12 @@ namespace RenList_Reloaded
         /// <param name="k">Вызов ключа</param>
         public static void RemoveKey(string k)
         {
-            RegistryKey keyz = Registry.CurrentUser.CreateSubKey("SOFTWARE\\MasterGSAList");
-            // Exists opens its own handle; when the value is absent, this method's handle is left
-            // unclosed.
+            // Exists opens and closes a handle of its own, so it is asked before this method's
+            // handle is opened: Mono's registry shares one handle per key, and a value deleted
+            // through a handle that was closed meanwhile is not saved.
             if (Exists(k))
             {
+                RegistryKey keyz = Registry.CurrentUser.CreateSubKey("SOFTWARE\\MasterGSAList");
                 keyz.DeleteValue(k);
                 keyz.Close();
             }
