@@ -25,6 +25,7 @@ namespace RenList_Reloaded
         static List<Dictionary<string, string>> data = new List<Dictionary<string, string>>();
         static List<string> Founded = new List<string>();
         static List<string> Current = new List<string>();
+        static EventHandler Clicked;
         /// <summary>
         /// Rebuilds the cached server list from scratch; every other method here reads only this
         /// cache, so results are only as fresh as the last call.
@@ -61,7 +62,7 @@ namespace RenList_Reloaded
         }
         public static RPCTeamClass GetPlayerTeamByName(Dictionary<string, string> Server, string Name)
         {
-            int PlayerCount = 0;
+            int PlayerCount = -1;
             int TeamId = -4;
             string imagetext = "Unknown";
             string imagename = "";
@@ -75,9 +76,8 @@ namespace RenList_Reloaded
                     PlayerCount = int.Parse(Key.Key.Substring(7, Key.Key.Length - 7));
                 }
             }
-            // An index of 0 means "not found", so a player stored under "player_0" is treated as
-            // absent and null is returned.
-            if(PlayerCount == 0)
+            // An index of -1 means "not found", and null is returned.
+            if(PlayerCount == -1)
             {
                 return null;
             }
@@ -210,9 +210,8 @@ namespace RenList_Reloaded
                     RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Subtract(new TimeSpan(timeelasped.Hour, timeelasped.Minute, timeelasped.Second)));
                 } else
                 {
-                    // DateTime.Now.Millisecond is 0-999, so integer division by 1000 always gives
-                    // 0 here.
-                    RPCValues.StartTimestamp = (DateTime.Now.Millisecond) / 1000;
+                    // With no time reported, the time played counts from now.
+                    RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow);
                 }
                
             }
@@ -279,9 +278,10 @@ namespace RenList_Reloaded
                                 Program.ni.ShowBalloonTip(10000, "MasterList", Translation.GetString(StringType.BuddyNotification_Online).Replace("%1", hostname).Replace("%0", nick), ToolTipIcon.Info);
                                 Program.ni.Visible = false;
                             }
-                            // A handler is added for every new notification and none are removed,
-                            // so each click runs every handler added so far.
-                            Program.ni.BalloonTipClicked += delegate (object sender, EventArgs e)
+                            // The previous notification's handler is removed, so a click opens the
+                            // server of the notification clicked.
+                            Program.ni.BalloonTipClicked -= Clicked;
+                            Clicked = delegate (object sender, EventArgs e)
                             {
                                 Program.ni.Visible = false;
                                 IPAddress ip;
@@ -289,6 +289,7 @@ namespace RenList_Reloaded
                                 ServerData Serverdata = new ServerData(new IPEndPoint(ip, Convert.ToInt32(Dict["gsaport"])));
                                 Serverdata.ShowDialog();
                             };
+                            Program.ni.BalloonTipClicked += Clicked;
                         }
                     }
                 }
