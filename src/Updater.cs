@@ -53,7 +53,7 @@ namespace RenList_Reloaded
                 List<string> Splitted = UpdateDB.Remove(0, LatestVersion.Length).Replace("<Update>", "").Replace("\r", "").Split(new string[] { "</Update>" }, StringSplitOptions.None).ToList();
                 foreach (var rel in Splitted)
                 {
-                    if (rel != "" && rel != null)
+                    if (!string.IsNullOrWhiteSpace(rel))
                     {
 
                         List<string> Lines = rel.Split('\n').ToList();
@@ -100,6 +100,12 @@ namespace RenList_Reloaded
                 wc.DownloadFileAsync(new Uri(GetReleases().First(x => x.MLVersion == GetLatestVersion()).MLDownload), Path.GetTempPath() + "\\MLUpdater.exe");
                 wc.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) =>
                 {
+                    wc.Dispose();
+                    if (e.Error != null || e.Cancelled)
+                    {
+                        MessageBox.Show(GetString(StringType.AutoUpdate_Failed), "MasterList", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        return;
+                    }
                     Process.Start(Path.GetTempPath() + "\\MLUpdater.exe", "update relaunch file?" + Application.ExecutablePath);
                     Environment.Exit(0);
                 });
@@ -133,6 +139,7 @@ namespace RenList_Reloaded
                             foreach (Process p in Process.GetProcessesByName("MLBuddyCheck"))
                             {
                                 p.Kill();
+                                p.WaitForExit();
                             }
                             WasRunning = true; //It was running, we'll re-open it.
                         }
@@ -169,6 +176,7 @@ namespace RenList_Reloaded
                             foreach (Process p in Process.GetProcessesByName("MLProtocol"))
                             {
                                 p.Kill();
+                                p.WaitForExit();
                             }
                         }
                         File.Copy(Application.ExecutablePath, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MasterList\\MLProtocol.exe", true);

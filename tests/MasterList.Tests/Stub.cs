@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // The tests share the registry and BuddyCheck's state, so they run one at a time.
@@ -53,6 +56,38 @@ namespace RenList_Reloaded.Tests
         {
             process.Kill();
             process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// Runs an action that opens windows, such as a dialog or a message box, on this thread: a
+    /// timer closes each window that opens, and this thread's messages are handled until one has
+    /// opened, 10 s at most. Gives the titles of the windows closed.
+    /// </summary>
+    static class Dialogs
+    {
+        public static List<string> CloseEach(Action open)
+        {
+            List<string> closed = new List<string>();
+            using (System.Windows.Forms.Timer close = new System.Windows.Forms.Timer() { Interval = 100 })
+            {
+                close.Tick += (sender, e) =>
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        closed.Add(form.Text);
+                        form.Close();
+                    }
+                };
+                close.Start();
+                open();
+                for (int i = 0; i < 100 && closed.Count == 0; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(100);
+                }
+            }
+            return closed;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -26,6 +27,29 @@ namespace RenList_Reloaded.Tests
                 Assert.Equal(new[] { "One\nTwo", "Three" }, releases.Select(release => release.MLChangelog));
                 Assert.Equal("http://updates.example/b/MasterList.exe", releases[1].MLDownload);
                 Assert.Equal(new[] { true, false }, releases.Select(release => release.MLAvailable));
+            }
+        }
+
+        [Fact]
+        public void FailedDownloadIsReportedAndNothingIsStarted()
+        {
+            string list = Path.GetTempFileName();
+            File.WriteAllText(list, "<LatestVersion>1.0.2</LatestVersion>\n"
+                + "<Update>\nVersionNum=1.0.2\nDownload=http://updates.example/a/Missing.exe\nChangelog=One\nReleased=true\n</Update>");
+            SynchronizationContext previous = SynchronizationContext.Current;
+            using (Stub server = new Stub("updates.py", list, list))
+            {
+                WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", server.Port);
+                // As in the main window, the download completes on this thread's messages.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                try
+                {
+                    Assert.Equal(new[] { "MasterList" }, Dialogs.CloseEach(Updater.UpdateML));
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
             }
         }
 
