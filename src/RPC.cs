@@ -189,17 +189,16 @@ namespace RenList_Reloaded
                 RPCValues.TeamIcon = Team.Image;
                 RPCValues.TeamText = Team.Name;
             }
-            // "timelimit" is read without a ContainsKey check, so a server that sends "timeleft"
-            // without "timelimit" throws here.
-            if (Server.ContainsKey("timeleft") && Server["timeleft"] != "00.00.00" && Server["timelimit"] != "00.00.00")
+            if (Server.ContainsKey("timeleft") && Server.ContainsKey("timelimit") && Server["timeleft"] != "00.00.00" && Server["timelimit"] != "00.00.00")
             {
                 
                 // ParseExact accepts only "HH.mm.ss", so hours are limited to 0-23. Only the time
                 // part is used, e.g. "00.12.30" ends 12 min 30 s from now.
                 var timespan = DateTime.ParseExact(Server["timeleft"], "HH.mm.ss", CultureInfo.InvariantCulture);
-                // The start is placed the same span before now as the end is after it, so
-                // "timeleft" 00.12.30 gives a start 12 min 30 s ago.
-                var timespan2 = DateTime.UtcNow.Subtract(new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second));
+                var timelimit = DateTime.ParseExact(Server["timelimit"], "HH.mm.ss", CultureInfo.InvariantCulture);
+                // The match started the time played so far (the time limit less the time left)
+                // ago, so "timelimit" 00.30.00 and "timeleft" 00.12.30 give a start 17 min 30 s ago.
+                var timespan2 = DateTime.UtcNow.Subtract(new TimeSpan(timelimit.Hour, timelimit.Minute, timelimit.Second) - new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second));
                 RPCValues.EndTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Add(new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second)));
                 RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(timespan2);
             } else
@@ -259,24 +258,22 @@ namespace RenList_Reloaded
                         // only one balloon until the nick disappears from every server.
                         if (!Founded.Contains(nick))
                         {
-                            Founded.Add(nick);
                             string hostname = Dict["hostname"];
                             // Leading whitespace is stripped for display; an empty or
                             // all-whitespace hostname throws, and the catch below skips that
-                            // server.
+                            // server before the nick is marked as notified.
                             while (Char.IsWhiteSpace(hostname[0]))
                                 hostname = hostname.Substring(1, hostname.Length - 1);
+                            Founded.Add(nick);
                             if (Configuration.ReadValue("nick") == nick)
                             {
                                 Program.ni.Visible = true;
                                 Program.ni.ShowBalloonTip(10000, "MasterList", Translation.GetString(StringType.BuddyNotification_SelfOnline).Replace("%0", hostname), ToolTipIcon.Info);
-                                Program.ni.Visible = false;
                             }
                             else
                             {
                                 Program.ni.Visible = true;
                                 Program.ni.ShowBalloonTip(10000, "MasterList", Translation.GetString(StringType.BuddyNotification_Online).Replace("%1", hostname).Replace("%0", nick), ToolTipIcon.Info);
-                                Program.ni.Visible = false;
                             }
                             // The previous notification's handler is removed, so a click opens the
                             // server of the notification clicked.

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RenList_Reloaded.Tests
@@ -65,6 +67,8 @@ namespace RenList_Reloaded.Tests
                 Serve(Status("B"));
                 Pass("B");
                 Assert.Equal(1, shown);
+                // The icon stays, so that its balloon can be seen and clicked.
+                Assert.True(Program.ni.Visible);
                 Pass("B");
                 Assert.Equal(1, shown);
                 Serve(Status("C"));
@@ -73,6 +77,11 @@ namespace RenList_Reloaded.Tests
                 Serve(Status("B"));
                 Pass("B");
                 Assert.Equal(2, shown);
+
+                // A click on the balloon opens the server's data once, not once a notification.
+                List<string> opened = Dialogs.CloseEach(() => typeof(NotifyIcon)
+                    .GetMethod("OnBalloonTipClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Program.ni, new object[] { EventArgs.Empty }));
+                Assert.Equal(new[] { Translation.GetString(StringType.ServerData_Title) }, opened);
             }
             finally
             {
@@ -114,7 +123,7 @@ namespace RenList_Reloaded.Tests
             Assert.Equal(TeamID.GDI, RPCValues.Team);
             Assert.Equal("team1", RPCValues.TeamIcon);
             Assert.InRange(RPCValues.EndTimestamp - now, 750, 752);
-            Assert.InRange(now - RPCValues.StartTimestamp, 748, 750);
+            Assert.InRange(now - RPCValues.StartTimestamp, 1048, 1050);
             Assert.Equal(2, RPCValues.Players);
             Assert.Equal(32, RPCValues.MaxPlayers);
 
