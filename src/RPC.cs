@@ -23,7 +23,7 @@ namespace RenList_Reloaded
 # pragma warning restore CS0414
         public static bool FoundSelf = false;
         static List<Dictionary<string, string>> data = new List<Dictionary<string, string>>();
-        static List<string> Founded = new List<string>();
+        static List<string> Notified = new List<string>();
         static List<string> Current = new List<string>();
         static EventHandler Clicked;
         /// <summary>
@@ -35,12 +35,12 @@ namespace RenList_Reloaded
             data.Clear();
             foreach (IPEndPoint ip in GameSpy.GetAllRenServersIPByGSA())
             {
-                Dictionary<string, string> test = GameSpy.GetGSData(ip);
+                Dictionary<string, string> server = GameSpy.GetGSData(ip);
                 // Extra keys are added so a notification click can reopen the server later; Add
                 // throws if the server already reports a "hostip" or "gsaport" key.
-                test.Add("hostip", ip.Address.ToString());
-                test.Add("gsaport", ip.Port.ToString());
-                data.Add(test);
+                server.Add("hostip", ip.Address.ToString());
+                server.Add("gsaport", ip.Port.ToString());
+                data.Add(server);
             }
         }
         public static Dictionary<string, string> FindPlayerInServers(string name)
@@ -50,9 +50,9 @@ namespace RenList_Reloaded
             foreach(Dictionary<string, string> Dict in data)
             {
                 
-                foreach(var Keys in Dict)
+                foreach(var Key in Dict)
                 {
-                    if(Keys.Key.Contains("player_") && Keys.Value == name)
+                    if(Key.Key.Contains("player_") && Key.Value == name)
                     {
                         return Dict;
                     }
@@ -62,7 +62,7 @@ namespace RenList_Reloaded
         }
         public static RPCTeamClass GetPlayerTeamByName(Dictionary<string, string> Server, string Name)
         {
-            int PlayerCount = -1;
+            int PlayerIndex = -1;
             int TeamId = -4;
             string imagetext = "Unknown";
             string imagename = "";
@@ -73,17 +73,17 @@ namespace RenList_Reloaded
                     // The index is the text after the 7-character "player_" prefix, e.g.
                     // "player_12" gives 12. If the name appears more than once, the last match
                     // wins.
-                    PlayerCount = int.Parse(Key.Key.Substring(7, Key.Key.Length - 7));
+                    PlayerIndex = int.Parse(Key.Key.Substring(7, Key.Key.Length - 7));
                 }
             }
             // An index of -1 means "not found", and null is returned.
-            if(PlayerCount == -1)
+            if(PlayerIndex == -1)
             {
                 return null;
             }
-            if(Server.ContainsKey("team_" + PlayerCount))
+            if(Server.ContainsKey("team_" + PlayerIndex))
             {
-                string Team = Server["team_" + PlayerCount];
+                string Team = Server["team_" + PlayerIndex];
                 // Servers report the team either as a number or as a name; both paths map to the
                 // same image and text set.
                 if(int.TryParse(Team, out TeamId))
@@ -194,19 +194,19 @@ namespace RenList_Reloaded
                 
                 // ParseExact accepts only "HH.mm.ss", so hours are limited to 0-23. Only the time
                 // part is used, e.g. "00.12.30" ends 12 min 30 s from now.
-                var timespan = DateTime.ParseExact(Server["timeleft"], "HH.mm.ss", CultureInfo.InvariantCulture);
+                var timeleft = DateTime.ParseExact(Server["timeleft"], "HH.mm.ss", CultureInfo.InvariantCulture);
                 var timelimit = DateTime.ParseExact(Server["timelimit"], "HH.mm.ss", CultureInfo.InvariantCulture);
                 // The match started the time played so far (the time limit less the time left)
                 // ago, so "timelimit" 00.30.00 and "timeleft" 00.12.30 give a start 17 min 30 s ago.
-                var timespan2 = DateTime.UtcNow.Subtract(new TimeSpan(timelimit.Hour, timelimit.Minute, timelimit.Second) - new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second));
-                RPCValues.EndTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Add(new TimeSpan(timespan.Hour, timespan.Minute, timespan.Second)));
-                RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(timespan2);
+                var start = DateTime.UtcNow.Subtract(new TimeSpan(timelimit.Hour, timelimit.Minute, timelimit.Second) - new TimeSpan(timeleft.Hour, timeleft.Minute, timeleft.Second));
+                RPCValues.EndTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Add(new TimeSpan(timeleft.Hour, timeleft.Minute, timeleft.Second)));
+                RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(start);
             } else
             {
                 if(Server.ContainsKey("timeelapsed"))
                 {
-                    var timeelasped = DateTime.ParseExact(Server["timeelapsed"], "HH.mm.ss", CultureInfo.InvariantCulture);
-                    RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Subtract(new TimeSpan(timeelasped.Hour, timeelasped.Minute, timeelasped.Second)));
+                    var timeelapsed = DateTime.ParseExact(Server["timeelapsed"], "HH.mm.ss", CultureInfo.InvariantCulture);
+                    RPCValues.StartTimestamp = RPCExpressions.DateTimeToTimestamp(DateTime.UtcNow.Subtract(new TimeSpan(timeelapsed.Hour, timeelapsed.Minute, timeelapsed.Second)));
                 } else
                 {
                     // With no time reported, the time played counts from now.
@@ -254,9 +254,9 @@ namespace RenList_Reloaded
                     if (Players.Values.Contains(nick))
                     {
                         Found = true;
-                        // Founded keeps nicks already notified, so one stays-online session raises
-                        // only one balloon until the nick disappears from every server.
-                        if (!Founded.Contains(nick))
+                        // A nick stays in Notified while it is online, so one stays-online session
+                        // raises only one balloon until the nick disappears from every server.
+                        if (!Notified.Contains(nick))
                         {
                             string hostname = Dict["hostname"];
                             // Leading whitespace is stripped for display; an empty or
@@ -264,7 +264,7 @@ namespace RenList_Reloaded
                             // server before the nick is marked as notified.
                             while (Char.IsWhiteSpace(hostname[0]))
                                 hostname = hostname.Substring(1, hostname.Length - 1);
-                            Founded.Add(nick);
+                            Notified.Add(nick);
                             if (Configuration.ReadValue("nick") == nick)
                             {
                                 Program.ni.Visible = true;
@@ -283,8 +283,7 @@ namespace RenList_Reloaded
                                 Program.ni.Visible = false;
                                 IPAddress ip;
                                 IPAddress.TryParse(Dict["hostip"], out ip);
-                                ServerData Serverdata = new ServerData(new IPEndPoint(ip, Convert.ToInt32(Dict["gsaport"])));
-                                Serverdata.ShowDialog();
+                                new ServerData(new IPEndPoint(ip, Convert.ToInt32(Dict["gsaport"]))).ShowDialog();
                             };
                             Program.ni.BalloonTipClicked += Clicked;
                         }
@@ -299,9 +298,9 @@ namespace RenList_Reloaded
             }
             // A nick is forgotten once it is seen nowhere, so it triggers a notification again
             // when it next appears.
-            if (Founded.Contains(nick) && !Found)
+            if (Notified.Contains(nick) && !Found)
             {
-                Founded.Remove(nick);
+                Notified.Remove(nick);
             }
             return Found;
         }
