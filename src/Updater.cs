@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -32,10 +31,10 @@ namespace RenList_Reloaded
             try
             {
                 WebClient web = new WebClient();
-                string File = web.DownloadString("http://updates.example/oldie/pub/renegade/masterlist/UpdateDB.MLU");
+                string UpdateDB = web.DownloadString("http://updates.example/oldie/pub/renegade/masterlist/UpdateDB.MLU");
                 web.Dispose();
 
-                return File;
+                return UpdateDB;
             }
             catch (Exception)
             {
@@ -62,8 +61,7 @@ namespace RenList_Reloaded
                         string ChangelogText = Lines.First(x => x.Contains("Changelog=")).Remove(0, 10).Replace("<new>", "\n");
                         bool Available = Convert.ToBoolean(Lines.First(x => x.Contains("Released=")).Remove(0, 9));
 
-                        MLReleaseItem Itm = new MLReleaseItem(VersionNum, ChangelogText, DownloadText, Available);
-                        ReleaseItems.Add(Itm);
+                        ReleaseItems.Add(new MLReleaseItem(VersionNum, ChangelogText, DownloadText, Available));
 
                     }
                 }
@@ -98,7 +96,7 @@ namespace RenList_Reloaded
             {
                 WebClient wc = new WebClient();
                 wc.DownloadFileAsync(new Uri(GetReleases().First(x => x.MLVersion == GetLatestVersion()).MLDownload), Path.GetTempPath() + "\\MLUpdater.exe");
-                wc.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) =>
+                wc.DownloadFileCompleted += (sender, e) =>
                 {
                     wc.Dispose();
                     if (e.Error != null || e.Cancelled)
@@ -108,7 +106,7 @@ namespace RenList_Reloaded
                     }
                     Process.Start(Path.GetTempPath() + "\\MLUpdater.exe", "update relaunch file?" + Application.ExecutablePath);
                     Environment.Exit(0);
-                });
+                };
 
 
             }
@@ -202,10 +200,9 @@ namespace RenList_Reloaded
                 if (Program.Version != GetLatestVersion())
                 {
                     MLReleaseItem UpdRelease = GetReleases().First(x => x.MLVersion == GetLatestVersion());
-                    DialogResult UpdateML = MessageBox.Show(GetString(StringType.AutoUpdate_Available).Replace("%0", GetLatestVersion()).Replace("%1", UpdRelease.MLChangelog.Replace("\\n", "\n")), "MasterList", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
-                    if (UpdateML == DialogResult.Yes)
+                    if (MessageBox.Show(GetString(StringType.AutoUpdate_Available).Replace("%0", GetLatestVersion()).Replace("%1", UpdRelease.MLChangelog.Replace("\\n", "\n")), "MasterList", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) == DialogResult.Yes)
                     {
-                        Updater.UpdateML();
+                        UpdateML();
                     }
                 }
                 else
